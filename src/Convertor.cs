@@ -563,6 +563,7 @@ namespace XlsToCsv
 		/// </summary>
 		private string MakeDSVCompliant(string value)
 		{
+			if (fDSVCompliance == Never) return value;
 			StringBuilder local = new StringBuilder(value);
 
 			if (value.Contains(fEscape)) 
