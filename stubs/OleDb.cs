@@ -24,7 +24,7 @@ namespace System.Data.OleDb
 	internal class OleDbConnection
 	{
 		private readonly string fDataSource;
-		internal readonly List<KeyValuePair<string, DataTable>> Sheets = new List<KeyValuePair<string, DataTable>>();
+		internal readonly List<DataTable> Sheets = new List<DataTable>();
 
 		public OleDbConnection(string connectionString)
 		{
@@ -52,7 +52,7 @@ namespace System.Data.OleDb
 						for (int i = 0; i < reader.FieldCount; i++) row[i] = reader.GetValue(i) ?? DBNull.Value;
 						table.Rows.Add(row);
 					}
-					Sheets.Add(new KeyValuePair<string, DataTable>(reader.Name, table));
+					Sheets.Add(table);
 				} while (reader.NextResult());
 			}
 			State = ConnectionState.Open;
@@ -71,10 +71,10 @@ namespace System.Data.OleDb
 		{
 			DataTable result = new DataTable();
 			result.Columns.Add("TABLE_NAME", typeof(string));
-			foreach (KeyValuePair<string, DataTable> sheet in Sheets)
+			foreach (DataTable sheet in Sheets)
 			{
-				string name = sheet.Key + "$";
-				result.Rows.Add(Regex.IsMatch(sheet.Key, @"^\w*$") ? name : "'" + name.Replace("'", "''") + "'");
+				string name = sheet.TableName + "$";
+				result.Rows.Add(Regex.IsMatch(sheet.TableName, @"^\w*$") ? name : "'" + name.Replace("'", "''") + "'");
 			}
 			return result;
 		}
@@ -111,12 +111,12 @@ namespace System.Data.OleDb
 			Match match = Regex.Match(fCommand.CommandText, @"^SELECT \* FROM \[(?:'(.*)\$'|(.*)\$)\]$", RegexOptions.IgnoreCase);
 			if (!match.Success) throw new InvalidOperationException("Unsupported command: " + fCommand.CommandText);
 			string name = (match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value).Replace("''", "'");
-			foreach (KeyValuePair<string, DataTable> sheet in fCommand.Connection.Sheets)
+			foreach (DataTable sheet in fCommand.Connection.Sheets)
 			{
-				if (string.Equals(sheet.Key, name, StringComparison.OrdinalIgnoreCase))
+				if (string.Equals(sheet.TableName, name, StringComparison.OrdinalIgnoreCase))
 				{
-					dataTable.Merge(sheet.Value);
-					return sheet.Value.Rows.Count;
+					dataTable.Merge(sheet);
+					return sheet.Rows.Count;
 				}
 			}
 			throw new InvalidOperationException("No worksheet named " + name);
