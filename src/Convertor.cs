@@ -331,8 +331,16 @@ namespace XlsToCsv
 			// get the first worksheet in the xls if the user didn't specify an exact sheet
 			if (worksheetName == null || worksheetName.Length == 0)
 			{
-				worksheetName = GetSheetNames(dbConnection).FirstOrDefault();
-				if(worksheetName == null || worksheetName.Length == 0) throw new SheetNotFoundException("No sheets found", null);
+				try
+				{
+					worksheetName = GetSheetNames(dbConnection).FirstOrDefault();
+					if(worksheetName == null || worksheetName.Length == 0) throw new SheetNotFoundException("No sheets found", null);
+				}
+				catch
+				{
+					dbConnection.Close();
+					throw;
+				}
 			}
 
 
@@ -620,9 +628,9 @@ namespace XlsToCsv
 				default:
 					throw new UnsupportedException("Unsupported file extension", null);
 			}
-			// Ends the Extended Properties quote opened above. IMEX=1 alone is used when no scan
-			// count is set. A positive count adds MAXSCANROWS together with IMEX=2.
-			connectionString += maxScanLines > 0 ? "IMEX=2;MAXSCANROWS=" + maxScanLines + "\"" : "IMEX=1\"";
+			// Ends the Extended Properties quote opened above. IMEX=1 reads mixed columns as text;
+			// a positive scan count adds MAXSCANROWS.
+			connectionString += maxScanLines > 0 ? "IMEX=1;MAXSCANROWS=" + maxScanLines + "\"" : "IMEX=1\"";
 
 			return connectionString;
 		}
@@ -700,7 +708,7 @@ namespace XlsToCsv
 				return "";
 		}
 
-		// Convert pattern to regex, note: * = .*, ? = . and other chars need to be escaped and added as hex (\x..)
+		// Convert pattern to regex, note: * = .*, ? = . and other chars need to be escaped and added as hex (\u....)
 		// Do not forget to add ^ to start and $ to end
 		private string PatternToRegex(string pattern)
 		{
@@ -710,7 +718,7 @@ namespace XlsToCsv
 				{
 					case '?': return ".";
 					case '*': return ".*";
-					default: return string.Format("\\x{0:X2}", (byte)chr);
+					default: return string.Format("\\u{0:X4}", (int)chr);
 				}
 			})) + "$";
 		}

@@ -32,7 +32,7 @@ namespace XlsToCsv
 
 			for (int i = 0; i < chars.Length; i++)
 			{
-				byte charAsByte = (byte)chars[i];
+				int charCode = chars[i];
 				if (i != 0 && (i % 16) == 0)
 				{
 					result.Append("\r\n");
@@ -43,7 +43,7 @@ namespace XlsToCsv
 				{
 					result.Append(',');
 				}
-				result.AppendFormat("0x{0:X2}", charAsByte);
+				result.AppendFormat("0x{0:X4}", charCode);
 			}
 
 			return (result.ToString());

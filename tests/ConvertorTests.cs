@@ -9,7 +9,7 @@ namespace XlsToCsv.Tests
 {
 	/// <summary>
 	/// The workbook jobs, through Convertor as a script client calls it. data/Book.xls and
-	/// data/Book.xlsx hold the same sheets: Data, My Sheet, It's and Empty.
+	/// data/Book.xlsx hold the same sheets: Data, My Sheet, It's, Empty and Σύνολο.
 	/// </summary>
 	public class ConvertorTests : IDisposable
 	{
@@ -79,7 +79,7 @@ namespace XlsToCsv.Tests
 		{
 			IConvertor convertor = new Convertor();
 			Assert.Equal("Data$", convertor.DoGetNameOfFirstSheet(Xls));
-			Assert.Equal("Data$/'My Sheet$'/'It's$'/Empty$", convertor.DoGetNameOfAllSheetsAsString(Xlsx));
+			Assert.Equal("Data$/'My Sheet$'/'It's$'/Empty$/Σύνολο$", convertor.DoGetNameOfAllSheetsAsString(Xlsx));
 			Assert.Equal("", convertor.DoGetNameOfAllSheetsAsString(Path.Combine(fTemp, "missing.xls")));
 		}
 
@@ -87,7 +87,8 @@ namespace XlsToCsv.Tests
 		public void MatchingSheetsFollowInclusionAndExclusionPatterns()
 		{
 			IConvertor convertor = new Convertor();
-			Assert.Equal("Data$/'My Sheet$'/'It's$'", convertor.DoGetNameOfMatchingSheetsAsString(Xlsx, "*", "EMPTY"));
+			Assert.Equal("Data$/'My Sheet$'/'It's$'", convertor.DoGetNameOfMatchingSheetsAsString(Xlsx, "*", "EMPTY/ΣΎΝΟΛΟ"));
+			Assert.Equal("Σύνολο$", convertor.DoGetNameOfMatchingSheetsAsString(Xls, "σύν*", ""));
 			Assert.Equal("'My Sheet$'/'It's$'", convertor.DoGetNameOfMatchingSheetsAsString(Xls, "my*/it?s", ""));
 			string broken = Path.Combine(fTemp, "broken.xlsx");
 			File.WriteAllText(broken, "not a workbook");
