@@ -409,8 +409,8 @@ namespace XlsToCsv
 						// wrapping is applied, then CSV quoting. CSV quoting therefore sees the
 						// formula wrapper and doubles its quotes.
 						if (fNewlineNormalize) temp = MakeNewlinesCompliant(temp);
-						if ((fRuleSet == RS_Excel || fRuleSet == RS_ExcelCSV)) temp = MakeExcelCompliant(temp);
-						if ((fRuleSet == RS_CSV || fRuleSet == RS_ExcelCSV)) temp = MakeCSVCompliant(temp);
+						if (fRuleSet == RS_Excel || fRuleSet == RS_ExcelCSV) temp = MakeExcelCompliant(temp);
+						if (fRuleSet == RS_CSV || fRuleSet == RS_ExcelCSV) temp = MakeCSVCompliant(temp);
 						if (fRuleSet == RS_DSV) temp = MakeDSVCompliant(temp);
 						local.Append(temp);
 					}
@@ -498,7 +498,7 @@ namespace XlsToCsv
 		/// </summary>
 		private string MakeNewlinesCompliant(string value)
 		{
-			if (value == string.Empty || value == "")
+			if (value == string.Empty)
 			{ 
 				return value; // return string empty if empty
 			}
@@ -582,7 +582,7 @@ namespace XlsToCsv
 				}
 			if (value.Contains(fDelimiter))
 				if (fDSVCompliance_Delimiter == Escape) local.Replace(fDelimiter, fEscape + fDelimiter);
-			if ((value.Contains('\r') || value.Contains('\n')))
+			if (value.Contains('\r') || value.Contains('\n'))
 				if (fDSVCompliance_Newline == Escape)
 				{
 					string nf = fEscape + "\n";
@@ -831,7 +831,7 @@ namespace XlsToCsv
 					}
 					finally {
 						if (dataStream != null)
-							((IDisposable)dataStream).Dispose();
+							dataStream.Dispose();
 					}
 				}
 			}catch (Exception)
@@ -858,11 +858,11 @@ namespace XlsToCsv
 		}
 		public string GetSystemDelimiter()
 		{
-			return (CultureInfo.CurrentCulture.TextInfo.ListSeparator);
+			return CultureInfo.CurrentCulture.TextInfo.ListSeparator;
 		}
 		public int GetSystemCodePage()
 		{
-			return (Encoding.Default.CodePage);
+			return Encoding.Default.CodePage;
 		}
 		public bool IsSystemCodePageValid(string CodePage)
 		{

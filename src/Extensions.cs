@@ -46,7 +46,7 @@ namespace XlsToCsv
 				result.AppendFormat("0x{0:X4}", charCode);
 			}
 
-			return (result.ToString());
+			return result.ToString();
 		}
 
 
