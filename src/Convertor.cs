@@ -34,11 +34,11 @@ namespace XlsToCsv
 
 		
 
-		private const int Never = 0;
 		/// <summary>
 		/// Levels used by the CSV, Excel and DSV compliance settings: Never leaves values alone,
 		/// Always wraps every value, Optional wraps only when one of the matching flags applies.
 		/// </summary>
+		private const int Never = 0;
 		private const int Always = 1;
 		private const int Optional = 2;
 
@@ -251,7 +251,7 @@ namespace XlsToCsv
 		public int DoGetNameOfAllSheets(string sourceFile, out IEnumerable<string> worksheetNames)
 		{
 
-			var connectionString = BuildConnectionString(sourceFile, 0);
+			var connectionString = BuildConnectionString(sourceFile, defaultMaxScanLines);
 
 			// here we open a connection
 			var dbConnection = new OleDbConnection(connectionString);
