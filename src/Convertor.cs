@@ -157,8 +157,8 @@ namespace XlsToCsv
 		{
 			get
 			{
-				int desc;
-				return InternetGetConnectedState(out desc, 0);
+				int flags;
+				return InternetGetConnectedState(out flags, 0);
 			}
 		}
 
@@ -312,7 +312,7 @@ namespace XlsToCsv
 		/// Writes one output line per DataTable row. With HDR=No the first sheet row is data, so no
 		/// header row is treated specially.
 		/// </summary>
-		private void convertExcelToCSV(string sourceFile, string worksheetName, string targetFile, string sepChar, int maxScanLines, int Codepage = 0)
+		private void convertExcelToCSV(string sourceFile, string worksheetName, string targetFile, string delimiter, int maxScanLines, int Codepage = 0)
 		{
 			// create a connection to the file
 			var connectionString = BuildConnectionString(sourceFile, maxScanLines);
@@ -398,21 +398,21 @@ namespace XlsToCsv
 
 					StringBuilder local = new StringBuilder();
 
-					string temp = string.Empty;
+					string cellValue = string.Empty;
 					for (int j = 0; j < data.Columns.Count; j++)
 					{
 						// The delimiter goes between values only, so a row of three values gets
 						// exactly two separators.
-						if (j > 0) local.Append(sepChar);
-						temp = data.Rows[i][j].ToString();
+						if (j > 0) local.Append(delimiter);
+						cellValue = data.Rows[i][j].ToString();
 						// Order matters: newlines are normalized first, then the Excel "="
 						// wrapping is applied, then CSV quoting. CSV quoting therefore sees the
 						// formula wrapper and doubles its quotes.
-						if (fNewlineNormalize) temp = MakeNewlinesCompliant(temp);
-						if (fRuleSet == RS_Excel || fRuleSet == RS_ExcelCSV) temp = MakeExcelCompliant(temp);
-						if (fRuleSet == RS_CSV || fRuleSet == RS_ExcelCSV) temp = MakeCSVCompliant(temp);
-						if (fRuleSet == RS_DSV) temp = MakeDSVCompliant(temp);
-						local.Append(temp);
+						if (fNewlineNormalize) cellValue = MakeNewlinesCompliant(cellValue);
+						if (fRuleSet == RS_Excel || fRuleSet == RS_ExcelCSV) cellValue = MakeExcelCompliant(cellValue);
+						if (fRuleSet == RS_CSV || fRuleSet == RS_ExcelCSV) cellValue = MakeCSVCompliant(cellValue);
+						if (fRuleSet == RS_DSV) cellValue = MakeDSVCompliant(cellValue);
+						local.Append(cellValue);
 					}
 
 					// Every row but the last ends with fNewline. The last row gets one only when
@@ -845,9 +845,9 @@ namespace XlsToCsv
 		{
 			// Registry.GetValue returns null when the key is missing and the default only when the
 			// value is missing, so both cases are handled.
-			object posibleDate = Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\DalroVo\XLS2CSV Converter", "InstallDTS", "N/A");
-			if (posibleDate == null) { return "N/A"; }
-			else { return posibleDate.ToString(); }
+			object possibleDate = Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\DalroVo\XLS2CSV Converter", "InstallDTS", "N/A");
+			if (possibleDate == null) { return "N/A"; }
+			else { return possibleDate.ToString(); }
 		}
 
 
