@@ -851,7 +851,7 @@ namespace XlsToCsv
 		}
 
 
-		// COM iface fucntions
+		// COM iface functions
 		public string GetInvalidPathChars()
 		{
 			return new string(Path.GetInvalidFileNameChars());

@@ -4,7 +4,7 @@ using System.Text;
 using System.Xml;
 using System.Data;
 
-// Need .NET Framework 3.5 for XmlLinqExtensions
+// Need .NET Framework 3.5 for System.Linq
 
 namespace XlsToCsv
 {
